@@ -31,10 +31,10 @@ static const char *file_name(void)
     return name && *name ? name : "nvapi-profile.txt";
 }
 
-static Row *find(uint32_t id)
+static Row *find(int kind, uint32_t id)
 {
     for (int i = 0; i < count; i++)
-        if (rows[i].kind == 'r' && rows[i].id == id) return &rows[i];
+        if (rows[i].kind == kind && rows[i].id == id) return &rows[i];
     return NULL;
 }
 
@@ -99,7 +99,7 @@ static int GetSetting(void *session, void *profile, uint32_t id, uint8_t *settin
 {
     (void)session; (void)profile;
     if (word(setting, 0) != SETTING_VERSION) return BAD_VERSION;
-    Row *r = find(id);
+    Row *r = find('r', id);
     if (!r) return MISSING;
     put(setting, 4100, id);
     put(setting, 4104, r->type);
@@ -116,9 +116,8 @@ static int SetSetting(void *session, void *profile, const uint8_t *setting)
     (void)session; (void)profile;
     if (word(setting, 0) != SETTING_VERSION) return BAD_VERSION;
     uint32_t id = word(setting, 4100);
-    for (int i = 0; i < count; i++)
-        if (rows[i].kind == 'd' && rows[i].id == id) return NOT_TAKEN;
-    Row *r = find(id);
+    if (find('d', id)) return NOT_TAKEN;
+    Row *r = find('r', id);
     if (!r)
     {
         if (count == MAX_ROWS) return -1;
@@ -137,7 +136,7 @@ static int SetSetting(void *session, void *profile, const uint8_t *setting)
 static int DeleteProfileSetting(void *session, void *profile, uint32_t id)
 {
     (void)session; (void)profile;
-    Row *r = find(id);
+    Row *r = find('r', id);
     if (!r) return MISSING;
     memmove(r, r + 1, (size_t)(rows + count - (r + 1)) * sizeof *r);
     count--;
