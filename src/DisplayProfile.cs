@@ -172,11 +172,11 @@ internal class DisplayProfile
             var backup = new Dictionary<uint, string>();
 
             if (path != null && File.Exists(path))
-                foreach (string part in File.ReadAllLines(path))
+                foreach (string line in File.ReadAllLines(path))
                 {
                     // Each line is "XXXXXXXX value" with one space; a repeated id makes Add throw.
-                    string[] m = part.Split(new[] { ' ' });
-                    backup.Add(Convert.ToUInt32(m[0], 16), m[1]);
+                    string[] parts = line.Split(new[] { ' ' });
+                    backup.Add(Convert.ToUInt32(parts[0], 16), parts[1]);
                 }
             if (mode == "restore")
             {
