@@ -154,15 +154,13 @@ internal class DisplayProfile
 
     private static int Run(string mode, string path)
     {
-        var init = Bind<Init>(0x0150E828);
-        Check(init(), "Initialize");
-        var create = Bind<Create>(0x0694D52E);
+        Check(Bind<Init>(0x0150E828)(), "Initialize");
         IntPtr session;
-        Check(create(out session), "Open session");
+        Check(Bind<Create>(0x0694D52E)(out session), "Open session");
         try
         {
-            var load = Bind<Session>(0x375DBD6B); // Load settings from the NVIDIA profile.
-            Check(load(session), "Load settings");
+            // Load settings from the NVIDIA profile.
+            Check(Bind<Session>(0x375DBD6B)(session), "Load settings");
             IntPtr profile;
             Check(Bind<Profile>(0xDA8466A0)(session, out profile), "Open base profile");
 
@@ -297,8 +295,7 @@ internal class DisplayProfile
         finally
         {
             // The session is always destroyed, even after a failed step.
-            var end = Bind<Session>(0xDAD9CFF8);
-            end(session);
+            Bind<Session>(0xDAD9CFF8)(session);
         }
     }
 }
