@@ -18,7 +18,7 @@ internal class DisplayProfile
     /// <summary>
     /// Code returned when the setting row does not exist in the profile.
     /// </summary>
-    private const int Missing = unchecked((int)0xFFFFFF60);
+    private const int Missing = -160;
 
     private static readonly Dictionary<uint, uint> preset = new Dictionary<uint, uint>
     {
@@ -114,7 +114,7 @@ internal class DisplayProfile
     {
         var p = nvapi_QueryInterface(id);
         if (p == IntPtr.Zero) throw new Exception("Driver interface unavailable: " + id.ToString("X"));
-        return Marshal.GetDelegateForFunctionPointer(p, typeof(T)) as T;
+        return Marshal.GetDelegateForFunctionPointer<T>(p);
     }
 
     private static void Check(int code, string task)
@@ -251,7 +251,7 @@ internal class DisplayProfile
                 code = set(session, profile, data);
                 // These codes mean the driver does not take this setting; it is counted and
                 // skipped before the backup step, so no backup entry is made for it.
-                if (code == Missing || code == unchecked((int)0xFFFFFF98) || code == unchecked((int)0xFFFFFFF7))
+                if (code == Missing || code == -104 || code == -9)
                 {
                     Console.WriteLine("Driver skipped " + SettingName(setting.Key) + " (" + code + ")");
                     unsupported++;
