@@ -96,7 +96,7 @@ public class DisplayProfileTests : IDisposable
         Write(original);
         Assert.Equal(0, Run("apply", Backup).Code);
         // A row that was unset before apply and is gone again by now is still restored as unset.
-        File.WriteAllLines(Profile, File.ReadAllLines(Profile).Where(row => !row.StartsWith("00AC8497")));
+        Write(File.ReadAllLines(Profile).Where(row => !row.StartsWith("00AC8497")).ToArray());
         Assert.Equal(0, Run("restore", Backup).Code);
         Assert.Equal(original.OrderBy(row => row), File.ReadAllLines(Profile).OrderBy(row => row));
         Assert.False(File.Exists(Backup));
